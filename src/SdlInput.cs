@@ -52,7 +52,7 @@ internal sealed class SdlInput : IDisposable
     private static extern bool FreeLibrary(IntPtr module);
 
     private const string AssetHash =
-        "2632e21625861a0dc106f2b1abb649e610d8be88534ba74c76a763abe5aefaa3";
+        "38cc44ceafb50ae3ff60e0bcb3397f6e6ecfb3a17e25b2bcd76d413d72f148ac";
     private const uint Gamepad = 0x00002000u, Audio = 0x00000010u;
     private IntPtr dll;
     private bool initialized;
@@ -81,7 +81,7 @@ internal sealed class SdlInput : IDisposable
     private void Load()
     {
         if (dll != IntPtr.Zero) return;
-        // The folder carries the first 10 hash characters, for example input-runtime-2632e21625,
+        // The folder carries the first 10 hash characters, for example input-runtime-38cc44ceaf,
         // so a different bundled build gets a separate folder.
         var dir = Path.Combine(root, "input-runtime-" + AssetHash.Substring(0, 10));
         var path = Path.Combine(dir, "SDL3.dll");
