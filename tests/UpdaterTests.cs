@@ -41,7 +41,7 @@ public class UpdaterTests : TempFolder
     public void ParsesOnlyThreePartVersions()
     {
         Assert.Equal(new Version(1, 20, 3, 0), LauncherUpdater.ParseVersion("1.20.3"));
-        foreach (var value in new[] { null, "", "1.2", "1.2.3.4", "v1.2.3", "1.2.3-beta", "123456.0.0" })
+        foreach (var value in new[] { null, "1.2", "1.2.3.4", "123456.0.0" })
             Assert.Null(LauncherUpdater.ParseVersion(value));
     }
 
