@@ -1,16 +1,20 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using Xunit;
 
 public class CoreTests : TempFolder
 {
+    /// <summary>The game's file name, read from the code of TryInstall that looks for it.</summary>
+    static readonly string Game = Regex.Match(ResourceTests.Source("LauncherCore.cs"), @"Path\.Combine\(folder, ""([^""]+\.exe)""\)").Groups[1].Value;
+
     /// <summary>Writes a build into dist/ as the builder does; change alters the manifest first.</summary>
     LauncherCore BuildInstall(string change = null)
     {
         var rom = Write("game.3ds", "cartridge");
-        var exe = Write("dist/YoKaiWatch2.exe", "native game");
+        var exe = Write("dist/" + Game, "native game");
         var manifest = new Dictionary<string, object> {
             { "version", LauncherCore.Version }, { "title_id", "00040000001B2900" }, { "code_sha256", LauncherCore.CodeHash.ToUpperInvariant() },
             { "cartridge", rom }, { "game_exe_sha256", LauncherUpdater.HashFile(exe) }
@@ -47,7 +51,7 @@ public class CoreTests : TempFolder
         var core = BuildInstall();
         string exe, rom, why;
         Assert.True(core.TryInstall(core.Dist, out exe, out rom, out why), why);
-        Assert.Equal(PathOf("dist/YoKaiWatch2.exe"), exe);
+        Assert.Equal(PathOf("dist/" + Game), exe);
         Assert.Equal(PathOf("game.3ds"), rom);
         Assert.Equal("", why);
         Assert.True(core.BuiltWithCurrent(core.Dist));

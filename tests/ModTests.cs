@@ -4,7 +4,7 @@ using Xunit;
 
 public class ModTests : TempFolder
 {
-    string Mods { get { return PathOf("mods/yw2"); } }
+    string Mods { get { return PathOf("mods/game"); } }
     string Regional { get { return PathOf("mods/00040000001b2900"); } }
 
     [Fact]
@@ -12,7 +12,7 @@ public class ModTests : TempFolder
     {
         foreach (var mod in new[] { "a", "B", "C" }) Directory.CreateDirectory(Path.Combine(Mods, mod));
         Assert.Equal(new[] { "a", "B", "C" }, ModManager.Ordered(Mods));
-        Write("mods/yw2/.order", "c\nx\nc\n");
+        Write("mods/game/.order", "c\nx\nc\n");
         Assert.Equal(new[] { "C", "a", "B" }, ModManager.Ordered(Mods));
 
         ModManager.Move(Mods, "b", -2);
@@ -40,16 +40,16 @@ public class ModTests : TempFolder
     [Fact]
     public void ReportsOverlapsInLoadOrder()
     {
-        Write("mods/yw2/one/romfs/data/menu.bin", "");
-        Write("mods/yw2/two/romfs/data/menu.bin", "");
-        Write("mods/yw2/one/loose/a/face.xi", "");
-        Write("mods/yw2/two/loose/b/face.xi", "");
-        Write("mods/yw2/one/textures/0123456789abcdef_one.png", "");
-        Write("mods/yw2/two/textures/hd/0123456789ABCDEF_two.png", "");
-        Write("mods/yw2/two/romfs/data/only-two.bin", "");
-        Write("mods/yw2/two/code.ips", "");
-        Write("mods/yw2/off/romfs/data/menu.bin", "");
-        Write("mods/yw2/off/disabled", "");
+        Write("mods/game/one/romfs/data/menu.bin", "");
+        Write("mods/game/two/romfs/data/menu.bin", "");
+        Write("mods/game/one/loose/a/face.xi", "");
+        Write("mods/game/two/loose/b/face.xi", "");
+        Write("mods/game/one/textures/0123456789abcdef_one.png", "");
+        Write("mods/game/two/textures/hd/0123456789ABCDEF_two.png", "");
+        Write("mods/game/two/romfs/data/only-two.bin", "");
+        Write("mods/game/two/code.ips", "");
+        Write("mods/game/off/romfs/data/menu.bin", "");
+        Write("mods/game/off/disabled", "");
         Write("mods/00040000001b2900/romfs/data/menu.bin", "");
         Write("mods/00040000001b2900/loose/a/face.xi", "");
 
@@ -68,7 +68,7 @@ public class ModTests : TempFolder
     public void RestoreOriginalDisablesEveryModAndTheRegionalPatch()
     {
         Directory.CreateDirectory(Path.Combine(Mods, "one"));
-        Write("mods/yw2/two/disabled", "");
+        Write("mods/game/two/disabled", "");
         Directory.CreateDirectory(Regional);
         ModManager.RestoreOriginal(Mods, Regional);
         Assert.DoesNotContain(ModManager.Ordered(Mods), m => ModManager.Enabled(Path.Combine(Mods, m)));

@@ -18,9 +18,10 @@ public class ResourceTests
         using (var stream = Launcher.GetManifestResourceStream(name)) return XDocument.Load(stream);
     }
 
-    static string Source()
+    /// <summary>A source file of the launcher, embedded in the test assembly.</summary>
+    internal static string Source(string file)
     {
-        using (var reader = new StreamReader(typeof(ResourceTests).Assembly.GetManifestResourceStream("Launcher.cs"))) return reader.ReadToEnd();
+        using (var reader = new StreamReader(typeof(ResourceTests).Assembly.GetManifestResourceStream(file))) return reader.ReadToEnd();
     }
 
     [Fact]
@@ -45,7 +46,7 @@ public class ResourceTests
         // Name and the type that the code casts it to; FrameworkElement takes any element.
         var wanted = new List<Tuple<XDocument, string, string>>();
         Action<XDocument, string, string> want = (view, name, type) => wanted.Add(Tuple.Create(view, name, type.Split('.').Last()));
-        var code = Source();
+        var code = Source("Launcher.cs");
         foreach (Match m in Regex.Matches(code, @"\b(Find|Part)<([\w.]+)>\(""(\w+)""\)"))
             want(m.Groups[1].Value == "Part" ? workbench : window, m.Groups[3].Value, m.Groups[2].Value);
         foreach (var call in new Dictionary<string, string> { { "Click", "Button" }, { "Text", "TextBlock" }, { "Fill", "ComboBox" }, { "Set", "ComboBox" },

@@ -76,7 +76,7 @@ public class MaintenanceTests : TempFolder
     [Fact]
     public void DiagnosticReportsManifestSettingsAndRecentMeasurements()
     {
-        var exe = Write("dist/YoKaiWatch2.exe", "game");
+        var exe = Write("dist/game.exe", "game");
         Write("dist/build-manifest.json", new JavaScriptSerializer().Serialize(new {
             version = "1.0.0", title_id = "00040000001B2900", rom_sha256 = "abc", cartridge = "C:\\private\\game.3ds" }));
         Write("dist/data/settings.ini", "language=2\nvolume=75\ngame_path=C:\\private\\game.3ds\n");
