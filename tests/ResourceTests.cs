@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 
-public class ResourceTests
+public class ResourceTests : TempFolder
 {
     static readonly Assembly Launcher = typeof(LauncherCore).Assembly;
     static readonly XNamespace Xaml = "http://schemas.microsoft.com/winfx/2006/xaml";
@@ -28,9 +27,10 @@ public class ResourceTests
     public void EmbeddedControllerRuntimeMatchesItsHash()
     {
         var expected = (string)typeof(SdlInput).GetField("AssetHash", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        using (var stream = Launcher.GetManifestResourceStream("Controls.SDL3.dll"))
-        using (var sha = SHA256.Create())
-            Assert.Equal(expected, BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant());
+        // Written out and hashed as SdlInput does before it loads the runtime.
+        var dll = PathOf("SDL3.dll");
+        using (var stream = Launcher.GetManifestResourceStream("Controls.SDL3.dll")) using (var file = File.Create(dll)) stream.CopyTo(file);
+        Assert.Equal(expected, LauncherUpdater.HashFile(dll));
     }
 
     [Fact]
