@@ -108,7 +108,8 @@ internal sealed class Launcher
         Click("BrowseButton", PickRom);
         Click("WizardNext", () => { if (page == Rom && File.Exists(rom)) ShowPage(Options); else if (page == Options) ShowPage(Compile); });
         Click("WizardBack", () => ShowPage(page == Rom ? Home : page - 1));
-        Find<Button>("BuildButton").Click += async (s, e) => await Build(false);
+        Find<Button>("BuildButton").Click += async (s, e) =>
+        { try { await Build(false); } catch (Exception ex) { ShowError(ex.Message); } };
         Click("SettingsButton", () => OpenSettings(Graphics));
         Click("PlaySettingsButton", () => OpenSettings(Graphics));
         Click("SettingsBack", () => ShowPage(settingsReturn));
@@ -150,7 +151,8 @@ internal sealed class Launcher
                       Find<CheckBox>("RegionalModCheck").IsChecked == true); RefreshMods(); }
             catch (Exception ex) { ShowError(ex.Message); }
         };
-        Find<Button>("VerifyButton").Click += async (s, e) => await Build(true);
+        Find<Button>("VerifyButton").Click += async (s, e) =>
+        { try { await Build(true); } catch (Exception ex) { ShowError(ex.Message); } };
         Click("RepairButton", () => ShowPage(Rom));
         Click("BackupButton", BackupSave);
         Click("ExportSaveButton", ExportSave);
@@ -706,7 +708,7 @@ internal sealed class Launcher
         }
         // busy blocks window closing, ROM drops, Play and further builds until the finally block
         // clears it.
-        busy = true; SavePreferences();
+        SavePreferences(); busy = true;
         if (!validateOnly) ShowPage(Compile);
         Find<Button>("BuildButton").IsEnabled = false;
         Find<Button>("WizardBack").IsEnabled = false;
@@ -809,7 +811,10 @@ internal sealed class Launcher
             window.WindowState = WindowState.Normal; window.Activate();
             if (code != 0) ShowError("The game closed with exit code " + code + ". See logs/game-latest.txt.");
         }));
-        game.Start(); game.BeginOutputReadLine(); game.BeginErrorReadLine();
+        // A game that cannot start is cleared so the running-game guards do not query it.
+        try { game.Start(); }
+        catch (Exception e) { game.Dispose(); game = null; ShowError("The game could not start: " + e.Message); return; }
+        game.BeginOutputReadLine(); game.BeginErrorReadLine();
         window.WindowState = WindowState.Minimized;
     }
 
