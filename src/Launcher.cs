@@ -26,7 +26,7 @@ internal sealed class Launcher
     private readonly Window window;
     private readonly LauncherCore core;
     private readonly bool demo, selfTest;
-    private System.Collections.Generic.Dictionary<string, string> prefs;
+    private Dictionary<string, string> prefs;
     private string rom, exe;
     private int page, settingsReturn;
     private bool busy, initializing;
@@ -51,16 +51,16 @@ internal sealed class Launcher
     private bool editingPad, fillingPadChoice;
     private string captureId;
     private int previousPadCount;
-    private System.Collections.Generic.HashSet<string> previousPresses;
+    private HashSet<string> previousPresses;
     private string controlMessage;
-    private System.Collections.Generic.IDictionary<string, string> gameBindings =
-        new System.Collections.Generic.Dictionary<string, string>();
-    private readonly System.Collections.Generic.Dictionary<string, Button> bindingTiles =
-        new System.Collections.Generic.Dictionary<string, Button>();
-    private readonly System.Collections.Generic.Dictionary<string, Button> diagramButtons =
-        new System.Collections.Generic.Dictionary<string, Button>();
-    private readonly System.Collections.Generic.Dictionary<string, TextBlock> bindingLabels =
-        new System.Collections.Generic.Dictionary<string, TextBlock>();
+    private IDictionary<string, string> gameBindings =
+        new Dictionary<string, string>();
+    private readonly Dictionary<string, Button> bindingTiles =
+        new Dictionary<string, Button>();
+    private readonly Dictionary<string, Button> diagramButtons =
+        new Dictionary<string, Button>();
+    private readonly Dictionary<string, TextBlock> bindingLabels =
+        new Dictionary<string, TextBlock>();
 
     internal Launcher(Window w, LauncherCore c, bool preview, bool testing = false)
     {
@@ -82,12 +82,12 @@ internal sealed class Launcher
             foreach (string imageName in new[] {
                 "TitleIcon", "WelcomeIcon", "RebuildIcon", "UpdateIcon"
             })
-                Find<System.Windows.Controls.Image>(imageName).Source = frame;
+                Find<Image>(imageName).Source = frame;
         }
         // CaptionHeight 0 removes the system drag area, so moving the window relies on the
         // TitleBar handler below.
-        window.SourceInitialized += (s, e) => System.Windows.Shell.WindowChrome.SetWindowChrome(
-            window, new System.Windows.Shell.WindowChrome {
+        window.SourceInitialized += (s, e) => WindowChrome.SetWindowChrome(
+            window, new WindowChrome {
                 CaptionHeight = 0,
                 ResizeBorderThickness = new Thickness(5),
                 CornerRadius = new CornerRadius(13),
@@ -134,7 +134,7 @@ internal sealed class Launcher
         Click("InstallFolderButton", () => OpenFolder(exe == null ? core.Dist
             : Path.GetDirectoryName(exe)));
         Click("OpenFolderButton", () => OpenFolder(core.Root));
-        Click("CopyLogButton", () => System.Windows.Clipboard.SetText(
+        Click("CopyLogButton", () => Clipboard.SetText(
             Find<TextBox>("JournalText").Text));
         Click("OpenModsButton", () => OpenFolder(ModsFolder()));
         Click("ToggleModButton", ToggleMod);
@@ -181,9 +181,8 @@ internal sealed class Launcher
             "Side by side · top right", "Top priority · left", "Top priority · right",
             "Custom two-screen layout", "Separate windows / monitors",
             "Adaptive one-screen", "Top only", "Picture-in-picture" });
-        string[] displayNames = System.Linq.Enumerable.ToArray(
-            System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(1,
-            Math.Max(1, System.Windows.Forms.Screen.AllScreens.Length)), i => "Display " + i));
+        string[] displayNames = Enumerable.Range(1,
+            Math.Max(1, System.Windows.Forms.Screen.AllScreens.Length)).Select(i => "Display " + i).ToArray();
         Fill("MainDisplayBox", displayNames);
         Fill("DetachedDisplayBox", displayNames);
         Fill("TextureBox", new[] { "Sharp", "Smooth", "Nearest" });
@@ -593,12 +592,11 @@ internal sealed class Launcher
         // Index 0 is "System default" and is stored as an empty string.
         return box.SelectedIndex <= 0 ? "" : (box.SelectedItem as string ?? "");
     }
-    private void SetAudioDeviceList(string selected, System.Collections.Generic.IEnumerable<string> devices)
+    private void SetAudioDeviceList(string selected, IEnumerable<string> devices)
     {
         ComboBox box = Find<ComboBox>("AudioDevice");
-        var names = new System.Collections.Generic.List<string> { "System default" };
-        names.AddRange(System.Linq.Enumerable.Distinct(
-            System.Linq.Enumerable.Where(devices, n => !string.IsNullOrEmpty(n))));
+        var names = new List<string> { "System default" };
+        names.AddRange(devices.Where(n => !string.IsNullOrEmpty(n)).Distinct());
         // A saved device that is not currently present stays in the list, so it is not lost on
         // reload.
         if (!string.IsNullOrEmpty(selected) && !names.Contains(selected)) names.Add(selected);
@@ -619,7 +617,7 @@ internal sealed class Launcher
                 string[] found = input.PlaybackDevices();
                 SetAudioDeviceList(selected, found);
                 Text("AudioDeviceNote", !string.IsNullOrEmpty(selected)
-                    && !System.Linq.Enumerable.Contains(found, selected)
+                    && !found.Contains(selected)
                     ? "Selected device is unavailable; the game will use the system default if necessary."
                     : "Playback device selection applies at the next launch.");
             }
@@ -712,7 +710,7 @@ internal sealed class Launcher
         if (!validateOnly) ShowPage(Compile);
         Find<Button>("BuildButton").IsEnabled = false;
         Find<Button>("WizardBack").IsEnabled = false;
-        Find<System.Windows.Controls.ProgressBar>("Progress").IsIndeterminate = true;
+        Find<ProgressBar>("Progress").IsIndeterminate = true;
         Text("BuildStatus", validateOnly ? "Verifying cartridge…" : "Preparing the native build…");
         try
         {
@@ -772,7 +770,7 @@ internal sealed class Launcher
         }
         catch (Exception e) { Text("BuildStatus", e.Message); ShowError(e.Message); OpenSettings(Journal); }
         finally
-        { busy = false; Find<Button>("BuildButton").IsEnabled = true; Find<Button>("WizardBack").IsEnabled = true; Find<System.Windows.Controls.ProgressBar>("Progress").IsIndeterminate = false; }
+        { busy = false; Find<Button>("BuildButton").IsEnabled = true; Find<Button>("WizardBack").IsEnabled = true; Find<ProgressBar>("Progress").IsIndeterminate = false; }
     }
 
     private async void Play()
@@ -1022,7 +1020,7 @@ internal sealed class Launcher
             bool exists = ControlProfileManager.Exists(ControlProfilesDirectory(), name);
             if (exists && MessageBox.Show(window, "Replace the control profile " + name + "?",
                 window.Title, MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-            var values = new System.Collections.Generic.Dictionary<string, string>();
+            var values = new Dictionary<string, string>();
             // Stores both modes for every binding, with defaults resolved, so a profile is
             // complete on its own.
             foreach (ControlBindings.Binding input in ControlBindings.All)
@@ -1078,7 +1076,7 @@ internal sealed class Launcher
         else if (name == "audio") ShowPage(Audio); else if (name == "maintenance") ShowPage(Maintenance);
         else ShowPage(Home);
     }
-    internal async System.Threading.Tasks.Task VerifyBuildFlow(string cartridge)
+    internal async Task VerifyBuildFlow(string cartridge)
     {
         if (!selfTest) throw new InvalidOperationException("Not a test run.");
         rom = Path.GetFullPath(cartridge);
@@ -1122,7 +1120,7 @@ internal sealed class Launcher
         // A device is chosen only when the list has more than the system default.
         if (device.Items.Count > 1) { device.SelectedIndex = 1; expectedDevice = AudioDeviceValue(); }
         Find<Slider>("VolumeSlider").Value = 75; SavePreferences();
-        var required = new System.Collections.Generic.Dictionary<string, string>
+        var required = new Dictionary<string, string>
         {
             { "frame_limit", "60" }, { "frame_interpolation", "1" }, { "resolution", "7" },
             { "aspect_num", "16" }, { "aspect_den", "10" },
@@ -1202,7 +1200,7 @@ internal sealed class Launcher
                 + LauncherCore.Version + ". Your saves and settings will be kept.");
     }
 
-    private async System.Threading.Tasks.Task CheckForUpdates()
+    private async Task CheckForUpdates()
     {
         if (updateChecking || busy || (game != null && !game.HasExited) || demo || selfTest) return;
         updateChecking = true;
@@ -1210,7 +1208,7 @@ internal sealed class Launcher
         RefreshUpdateUi();
         try
         {
-            LauncherUpdater.Candidate latest = await System.Threading.Tasks.Task.Run(
+            LauncherUpdater.Candidate latest = await Task.Run(
                 new Func<LauncherUpdater.Candidate>(LauncherUpdater.Check));
             lastUpdateCheck = DateTime.UtcNow;
             // Only a release newer than this launcher and not older than a requirement already
@@ -1223,7 +1221,7 @@ internal sealed class Launcher
                 LauncherUpdater.Require(core, latest.Version); requiredVersion = latest.Version;
                 updateMessage = "Downloading and verifying V" + LauncherUpdater.Display(latest.Version) + "…";
                 RefreshUpdateUi();
-                await System.Threading.Tasks.Task.Run(() => LauncherUpdater.StageAndRestart(core, latest));
+                await Task.Run(() => LauncherUpdater.StageAndRestart(core, latest));
                 // Cleared before Close so the blocked state does not linger during shutdown. The
                 // return skips ShowPage.
                 updateChecking = false;
@@ -1258,7 +1256,7 @@ internal sealed class Launcher
         using (Stream xaml = Assembly.GetExecutingAssembly()
                    .GetManifestResourceStream("ControlsWorkbench.xaml"))
             controlsRoot = (Grid)XamlReader.Load(xaml);
-        Find<System.Windows.Controls.ContentControl>("ControlHost").Content = controlsRoot;
+        Find<ContentControl>("ControlHost").Content = controlsRoot;
         inputReader = new SdlInput(core.Root);
         inputTimer = new System.Windows.Threading.DispatcherTimer
         { Interval = TimeSpan.FromMilliseconds(28) };
@@ -1289,7 +1287,7 @@ internal sealed class Launcher
             string name = id == "zl" || id == "zr" ? id.ToUpperInvariant()
                 : char.ToUpperInvariant(id[0]) + id.Substring(1);
             Button button = Part<Button>("Hit" + name);
-            if (button == null) throw new System.IO.InvalidDataException("Missing 3DS button: " + name);
+            if (button == null) throw new InvalidDataException("Missing 3DS button: " + name);
             button.ToolTip = "Remap " + input.Label;
             AutomationProperties.SetName(button, "Remap " + input.Label);
             button.Click += (s, e) => BeginBinding(id);
@@ -1310,15 +1308,15 @@ internal sealed class Launcher
         Part<Button>("CancelCapture").Click += (s, e) => CancelCapture("Binding unchanged.");
 
         ComboBox choice = Part<ComboBox>("PadChoice");
-        choice.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "Choose button…", Tag = null });
-        foreach (System.Collections.Generic.KeyValuePair<string, string> input in ControlBindings.ControllerButtons())
-            choice.Items.Add(new System.Windows.Controls.ComboBoxItem
+        choice.Items.Add(new ComboBoxItem { Content = "Choose button…", Tag = null });
+        foreach (KeyValuePair<string, string> input in ControlBindings.ControllerButtons())
+            choice.Items.Add(new ComboBoxItem
             { Content = input.Value, Tag = input.Key });
         choice.SelectedIndex = 0;
         choice.SelectionChanged += (s, e) =>
         {
-            System.Windows.Controls.ComboBoxItem item
-                = choice.SelectedItem as System.Windows.Controls.ComboBoxItem;
+            ComboBoxItem item
+                = choice.SelectedItem as ComboBoxItem;
             // fillingPadChoice ignores the reset to the placeholder in BeginBinding. Choices only
             // assign during a controller capture, and the placeholder's null Tag assigns nothing.
             if (!fillingPadChoice && captureId != null && editingPad && item != null && item.Tag is string)
@@ -1330,13 +1328,13 @@ internal sealed class Launcher
     private Button CreateBindingTile(string id, string symbol)
     {
         ControlBindings.Binding input = ControlBindings.Find(id);
-        Button tile = new Button { Style = (System.Windows.Style)controlsRoot.Resources["BindingTile"] };
+        Button tile = new Button { Style = (Style)controlsRoot.Resources["BindingTile"] };
         Grid grid = new Grid();
         // Plain tiles stretch the label and size the badge to its content. Symbol tiles do the
         // opposite.
-        grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition
+        grid.ColumnDefinitions.Add(new ColumnDefinition
         { Width = symbol == "" ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
-        grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition
+        grid.ColumnDefinitions.Add(new ColumnDefinition
         { Width = symbol == "" ? GridLength.Auto : new GridLength(1, GridUnitType.Star) });
         TextBlock label = new TextBlock
         {
@@ -1372,9 +1370,9 @@ internal sealed class Launcher
         return tile;
     }
 
-    private static System.Windows.Media.Brush Brush(string color)
+    private static Brush Brush(string color)
     {
-        return (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(color);
+        return (Brush)new BrushConverter().ConvertFromString(color);
     }
     /// <summary>
     /// Example: id "b" in controller mode gives "pad_b" here and "binding_pad_b" from
@@ -1391,7 +1389,7 @@ internal sealed class Launcher
     }
     private void OpenControls()
     {
-        gameBindings = exe == null ? new System.Collections.Generic.Dictionary<string, string>()
+        gameBindings = exe == null ? new Dictionary<string, string>()
             : LauncherCore.ReadSettings(Path.Combine(core.Profile(exe), "settings.ini"));
         RefreshBindings(); RefreshControlProfiles();
     }
@@ -1417,9 +1415,9 @@ internal sealed class Launcher
             if (diagramButtons.TryGetValue(id, out hit)) hit.Tag = listening ? "selected" : null;
         }
         Part<FrameworkElement>("CaptureActions").Visibility = captureId == null
-            ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+            ? Visibility.Collapsed : Visibility.Visible;
         Part<ComboBox>("PadChoice").Visibility = captureId != null && editingPad
-            ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+            ? Visibility.Visible : Visibility.Collapsed;
         Part<TextBlock>("CaptureStatus").Text = controlMessage
             ?? "Click a mapping or a button on the 3DS to change it. Changes apply on the next launch.";
         Part<TextBlock>("ModeHint").Text = editingPad
@@ -1542,7 +1540,7 @@ internal sealed class Launcher
         SavePreferences();
         CancelCapture(editingPad ? "Controller defaults restored." : "Keyboard defaults restored.");
     }
-    private void ApplyControlPreferences(System.Collections.Generic.IDictionary<string, string> settings)
+    private void ApplyControlPreferences(IDictionary<string, string> settings)
     {
         foreach (ControlBindings.Binding input in ControlBindings.All)
             foreach (bool pad in new[] { false, true })
@@ -1567,14 +1565,14 @@ internal sealed class Launcher
         if (!handled || captureId != null || Pref("binding_key_b", "") != "G")
             throw new InvalidOperationException("The editor failed to capture or store the G key.");
         SwitchInputMode(true); ResetControlMode(); inputReader.VerifyVirtualInput();
-        foreach (System.Collections.Generic.KeyValuePair<string, string> button in ControlBindings.ControllerButtons())
+        foreach (KeyValuePair<string, string> button in ControlBindings.ControllerButtons())
             if (button.Key != "lefttrigger" && button.Key != "righttrigger" && inputReader.ButtonCode(button.Key) < 0)
                 throw new InvalidOperationException("Unrecognized SDL controller button: " + button.Key);
         diagramButtons["b"].RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         ComboBox choice = Part<ComboBox>("PadChoice");
         // Selecting the item raises SelectionChanged, which assigns it through the capture started
         // above.
-        choice.SelectedItem = choice.Items.OfType<System.Windows.Controls.ComboBoxItem>()
+        choice.SelectedItem = choice.Items.OfType<ComboBoxItem>()
             .Single(x => Equals(x.Tag, "righttrigger"));
         if (captureId != null || Pref("binding_pad_b", "") != "righttrigger" || Pref("binding_key_b", "") != "G")
             throw new InvalidOperationException("Controller setup did not preserve the separate keyboard binding.");

@@ -18,7 +18,7 @@ internal static class Program
             try { LauncherUpdater.Finish(args); return 0; }
             catch (Exception error)
             {
-                System.Windows.MessageBox.Show(error.Message, "Launcher update failed", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                MessageBox.Show(error.Message, "Launcher update failed", MessageBoxButton.OK, MessageBoxImage.Error);
                 return 1;
             }
         }
@@ -102,7 +102,7 @@ internal static class Program
         }
         catch(Exception error)
         {
-            if(verify&&report!=null){File.WriteAllText(report,error.ToString());}else if(preview){File.WriteAllText(args[1]+".error.txt",error.ToString());}else{System.Windows.MessageBox.Show(error.ToString(),"Yo-kai Watch 2 Launcher",System.Windows.MessageBoxButton.OK,System.Windows.MessageBoxImage.Error);}
+            if(verify&&report!=null){File.WriteAllText(report,error.ToString());}else if(preview){File.WriteAllText(args[1]+".error.txt",error.ToString());}else{MessageBox.Show(error.ToString(),"Yo-kai Watch 2 Launcher",MessageBoxButton.OK,MessageBoxImage.Error);}
             return 1;
         }
     }
