@@ -31,7 +31,6 @@ internal static class Program
         string report=null;
         try
         {
-            EventHandler rendered=null;
             var here=AppDomain.CurrentDomain.BaseDirectory;
             var parent=Path.GetFullPath(Path.Combine(here,".."));
             var root=LauncherCore.HasInstallation(here)?here:LauncherCore.HasInstallation(parent)?parent:here;
@@ -76,7 +75,7 @@ internal static class Program
             if(preview)
             {
                 if(args.Length>=5){launcher.PreviewPage(args[4]);}
-                w.ContentRendered+=rendered??(rendered=delegate
+                w.ContentRendered+=delegate
                 {
                     // ApplicationIdle delays the capture until layout and rendering have settled.
                     w.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle,new Action(delegate
@@ -96,7 +95,7 @@ internal static class Program
                         }
                         catch(Exception error){File.WriteAllText(args[1]+".error.txt",error.ToString());app.Shutdown(1);}
                     }));
-                });
+                };
             }
             return app.Run(w);
         }
