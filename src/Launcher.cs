@@ -25,7 +25,7 @@ internal sealed class Launcher
                       Maintenance = 8, Journal = 9, Display = 10, Performance = 11;
     private readonly Window window;
     private readonly LauncherCore core;
-    private readonly bool demo, selfTest;
+    private readonly bool preview, selfTest;
     private Dictionary<string, string> prefs;
     private string rom, exe;
     private int page, settingsReturn;
@@ -64,7 +64,7 @@ internal sealed class Launcher
 
     internal Launcher(Window w, LauncherCore c, bool preview, bool testing = false)
     {
-        window = w; core = c; demo = preview; selfTest = testing;
+        window = w; core = c; this.preview = preview; selfTest = testing;
         // Keeps settings handlers from saving before LoadOptions fills the editors. LoadOptions
         // clears the flag itself when it finishes.
         initializing = true;
@@ -221,7 +221,7 @@ internal sealed class Launcher
         window.Closing += (s, e) =>
         {
             if (busy) { e.Cancel = true; MessageBox.Show(window, "Wait for the build to finish."); }
-            else if (!demo) SavePreferences();
+            else if (!preview) SavePreferences();
         };
         // Order matters. ResolveGame sets exe, which decides the profile LoadOptions reads.
         // InitializeUpdates loads requiredVersion before ShowPage runs RefreshUpdateUi.
@@ -404,7 +404,7 @@ internal sealed class Launcher
 
     private void SavePreferences()
     {
-        if (demo || initializing) return;
+        if (preview || initializing) return;
         prefs["rom"] = rom ?? "";
         prefs["language"] = languageIds[Selected("SettingsLanguage")];
         prefs["gpu_renderer"] = Selected("BackendBox") == 0 ? "1" : "0";
@@ -719,10 +719,10 @@ internal sealed class Launcher
             File.WriteAllText(core.Log, "", new UTF8Encoding(false));
             // Uses the Windows PowerShell executable under the system directory rather than
             // whichever powershell is first on PATH.
-            string modules = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
+            string powerShellHome = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
                                           "WindowsPowerShell", "v1.0");
             ProcessStartInfo psi = new ProcessStartInfo(
-                Path.Combine(modules, "powershell.exe"),
+                Path.Combine(powerShellHome, "powershell.exe"),
                 "-NoProfile -ExecutionPolicy Bypass -File \"" +
                 Path.Combine(core.BuilderRoot, "build.ps1") + "\" -Cartridge \"" +
                 rom + "\" -OutputDirectory \"" + core.Dist + "\" -SkipLauncher" +
@@ -732,7 +732,7 @@ internal sealed class Launcher
               RedirectStandardOutput = true, RedirectStandardError = true };
             // Windows PowerShell 7 propagates inherited PSModulePath to 5.1,
             // causing unrelated PowerShell 7 modules to shadow DISM.
-            psi.EnvironmentVariables["PSModulePath"] = Path.Combine(modules, "Modules");
+            psi.EnvironmentVariables["PSModulePath"] = Path.Combine(powerShellHome, "Modules");
             int exitCode = await Task.Run(() =>
             {
                 using (Process process = new Process { StartInfo = psi })
@@ -778,7 +778,7 @@ internal sealed class Launcher
         if (UpdateBlocked || busy || game != null && !game.HasExited) return;
         // lastUpdateCheck starts at MinValue, so the first Play always checks unless a check
         // already ran. Later plays recheck after two minutes.
-        if (!demo && !selfTest && DateTime.UtcNow - lastUpdateCheck > TimeSpan.FromMinutes(2))
+        if (!preview && !selfTest && DateTime.UtcNow - lastUpdateCheck > TimeSpan.FromMinutes(2))
             await CheckForUpdates();
         // Re-tested because the awaited check can raise the required version.
         if (UpdateBlocked) return;
@@ -826,8 +826,8 @@ internal sealed class Launcher
     {
         if (game != null && !game.HasExited)
         { ShowError("Close the game before editing mods."); return false; }
-        // Demo mode refuses edits silently.
-        return !demo;
+        // Preview mode refuses edits silently.
+        return !preview;
     }
     private string SelectedMod()
     {
@@ -1011,7 +1011,7 @@ internal sealed class Launcher
     }
     private void SaveNamedControls()
     {
-        if (demo) return;
+        if (preview) return;
         string name = Find<TextBox>("ControlProfileName").Text.Trim();
         if (!ControlProfileManager.ValidName(name))
         { ShowError("Enter a profile name (1–48 letters, numbers, spaces, _ or -)."); return; }
@@ -1162,7 +1162,7 @@ internal sealed class Launcher
         requiredVersion = LauncherUpdater.Required(core);
         Text("HeaderVersion", "V" + LauncherCore.Version);
         Find<Button>("UpdateRetryButton").Click += async (s, e) => await CheckForUpdates();
-        if (!demo && !selfTest)
+        if (!preview && !selfTest)
         {
             bool started = false;
             window.ContentRendered += async (s, e) =>
@@ -1202,7 +1202,7 @@ internal sealed class Launcher
 
     private async Task CheckForUpdates()
     {
-        if (updateChecking || busy || (game != null && !game.HasExited) || demo || selfTest) return;
+        if (updateChecking || busy || (game != null && !game.HasExited) || preview || selfTest) return;
         updateChecking = true;
         updateMessage = "Checking GitHub for the latest release…";
         RefreshUpdateUi();

@@ -269,8 +269,8 @@ internal static class LauncherUpdater
     // with Guid format "N". args[1] is the parent PID and args[2] is "root" or "dist".
     if (args.Length != 3 || !int.TryParse(args[1], out parentId) || parentId <= 0 || (args[2] != "root" && args[2] != "dist") || stageInfo.Parent == null || stageInfo.Parent.Name != "updates" || stageInfo.Parent.Parent == null || stageInfo.Parent.Parent.Name != "launcher-data" || !Regex.IsMatch(stageInfo.Name, @"^[0-9a-f]{32}$")) throw new InvalidDataException("Invalid update handoff.");
     // The builder root is three levels above the stage folder.
-    var core = stageInfo.Parent.Parent.Parent.FullName;
-    string target = Path.Combine(args[2] == "root" ? core : Path.Combine(core, "dist"), "Launcher.exe");
+    var root = stageInfo.Parent.Parent.Parent.FullName;
+    string target = Path.Combine(args[2] == "root" ? root : Path.Combine(root, "dist"), "Launcher.exe");
     var meta = File.ReadAllLines(Path.Combine(stage, "verified.txt"));
     Version version = meta.Length == 4 ? ParseVersion(meta[0]) : null; long size;
     if (version == null || version <= Current || !Hex.IsMatch(meta[1]) || !Hex.IsMatch(meta[2]) || !long.TryParse(meta[3], out size)) throw new InvalidDataException("Invalid update verification record.");
@@ -289,7 +289,7 @@ internal static class LauncherUpdater
     } catch (ArgumentException) { }
     // Stops a second run from reapplying once target already carries this version or a newer one.
     if (AssemblyName.GetAssemblyName(target).Version >= version) throw new IOException("Launcher already updated.");
-    ApplyPackage(core, payload, Path.Combine(stage, "backup"), target, version);
+    ApplyPackage(root, payload, Path.Combine(stage, "backup"), target, version);
     using (var restarted = Process.Start(new ProcessStartInfo(target) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(target) })) { if (restarted == null) throw new IOException("Could not reopen the updated launcher."); }
   }
 }
