@@ -129,8 +129,7 @@ internal sealed class Launcher
         }
         Click("CompileLogButton", () => OpenSettings(Journal));
         Click("PlayButton", Play);
-        Click("SavesButton", () => OpenFolder(Path.Combine(CurrentProfile(),
-            "games", "00040000001b2900")));
+        Click("SavesButton", () => OpenFolder(SaveRoot()));
         Click("InstallFolderButton", () => OpenFolder(exe == null ? core.Dist
             : Path.GetDirectoryName(exe)));
         Click("OpenFolderButton", () => OpenFolder(core.Root));
@@ -926,7 +925,7 @@ internal sealed class Launcher
 
     private void BackupSave() {
         if (game != null && !game.HasExited) { ShowError("Close the game before backing up saves."); return; }
-        string root = Path.Combine(CurrentProfile(), "games", "00040000001b2900"), save = Path.Combine(root, "save");
+        string root = SaveRoot(), save = Path.Combine(root, "save");
         if (!Directory.Exists(save)) { ShowError("No save files yet."); return; }
         // Millisecond timestamps keep rapid backups in separate folders.
         string target = Path.Combine(root, "manual-backups", DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"));

@@ -200,8 +200,7 @@ internal static class LauncherUpdater
   internal static void StageAndRestart(LauncherCore core, Candidate a)
   {
     if (a.Version <= Current) throw new IOException("Cannot downgrade the launcher.");
-    string root = core.Root, dataDir = "launcher-data", updatesDir = "updates";
-    string stage = Path.Combine(root, dataDir, updatesDir, Guid.NewGuid().ToString("N"));
+    string stage = Path.Combine(core.Root, "launcher-data", "updates", Guid.NewGuid().ToString("N"));
     Directory.CreateDirectory(stage); string archive = Path.Combine(stage, "package.rar");
     Download(a, archive); string payload = ExtractVerified(archive, stage, a.Version, a.Hash, a.Size);
     string exe = Assembly.GetExecutingAssembly().Location;

@@ -46,8 +46,7 @@ static class ModManager
         if (!OrdinaryDirectory(root)) return new string[0];
         var actual = Directory.GetDirectories(root).Where(OrdinaryDirectory).Select(Path.GetFileName)
             .OrderBy(n => n, Names).ToArray();
-        var
-            ordered = new List<string>();
+        var ordered = new List<string>();
         var taken = new HashSet<string>(Names);
         var order = OrderFile(root);
         if (File.Exists(order) && (File.GetAttributes(order) & FileAttributes.ReparsePoint) == 0)
@@ -77,13 +76,12 @@ static class ModManager
         }
         foreach (var name in actual)
             if (taken.Add(name)) ordered.Add(name);
-        var dir = root;
-        Directory.CreateDirectory(dir);
-        var path = OrderFile(dir);
-        var t = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        Directory.CreateDirectory(root);
+        var path = OrderFile(root);
+        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         if (File.Exists(path) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new IOException("The mod order file is redirected.");
-        File.WriteAllLines(t, ordered, new System.Text.UTF8Encoding(false));
-        if (File.Exists(path)) File.Replace(t, path, null); else File.Move(t, path);
+        File.WriteAllLines(temporary, ordered, new System.Text.UTF8Encoding(false));
+        if (File.Exists(path)) File.Replace(temporary, path, null); else File.Move(temporary, path);
     }
     /// <summary>
     /// A missing or redirected directory reads as disabled. The marker disables the mod whether it
@@ -141,8 +139,7 @@ static class ModManager
     /// </summary>
     internal static string[] Conflicts(string root, string regional)
     {
-        var
-            owner = new Dictionary<string, string>(Names);
+        var owner = new Dictionary<string, string>(Names);
         var conflicts = new List<string>();
         var entries = Ordered(root).Where(n => Enabled(Path.Combine(root, n))).Select(n => new[] { n, Path.Combine(root, n) }).ToList();
         // The label doubles as the romfs-only test below. That ordinal test also matches a mod
