@@ -1147,8 +1147,6 @@ internal sealed class Launcher
             throw new InvalidOperationException("Reloaded settings did not match the selection.");
     }
 
-    // MARK: Automatic updates
-
     private bool LauncherRequired
     { get { return requiredVersion != null && requiredVersion > LauncherUpdater.Current; } }
     private bool RebuildRequired
@@ -1246,8 +1244,6 @@ internal sealed class Launcher
         // Every completed check returns to Home, which re-runs RefreshUpdateUi.
         ShowPage(Home);
     }
-
-    // MARK: Visual controls workbench
 
     private T Part<T>(string name) where T : class { return (T)controlsRoot.FindName(name); }
     private void InitializeControls()
